@@ -40,11 +40,11 @@ namespace TorleRel
             // A live connection that is still valid goes straight on to the assessment; otherwise
             // it connects first. GuardBusy stops a second connect or scan from starting while one
             // is already running.
-            btnConnect.Click += (s, e) => { if (GuardBusy()) return; if (_connected) Go(2); else ConnectLive(false); };
+            btnConnect.Click += (s, e) => { if (GuardBusy()) return; if (_connected) Go(2); else BeginEngineConnect(false); };
             // Re-assessing clears _connected before reconnecting, so a live rescan always reads
             // the source again and never reuses the previous inventory. File mode rescans the
             // chosen path instead.
-            reassess.Click += (s, e) => { if (GuardBusy()) return; Go(1); if (modeFile.IsChecked == true) ScanOffline(); else { _connected = false; ConnectLive(true); } };
+            reassess.Click += (s, e) => { if (GuardBusy()) return; Go(1); if (modeFile.IsChecked == true) ScanOffline(); else { _connected = false; BeginEngineConnect(true); } };
             btnScanFile.Click += (s, e) => { if (GuardBusy()) return; ScanOffline(); };
 
             // editing the source credentials invalidates a prior connection — Continue
@@ -69,7 +69,7 @@ namespace TorleRel
             };
 
             toTarget.Click += (s, e) => Go(3);
-            btnPveLoad.Click += async (s, e) => await LoadPveInfo();
+            btnPveLoad.Click += async (s, e) => await LoadPveAsync();
 
             // API token ⇄ password credential screens
             authPass.Checked += (s, e) => { if (passPanel != null) { passPanel.Visibility = Visibility.Visible; tokenPanel.Visibility = Visibility.Collapsed; sshKeySection.Visibility = Visibility.Collapsed; } };
@@ -97,13 +97,13 @@ namespace TorleRel
             // RefreshStepperShape runs before navigating so that _hasPlacement matches the current
             // choices. Without placement, the queue is reset and the migration starts straight
             // away.
-            startMig.Click += (s, e) => { if (_migRunning) return; RefreshStepperShape(); if (_hasPlacement) Go(4); else { ResetQueueForFreshRun(); Go(5); StartMigration(); } };
+            startMig.Click += (s, e) => { if (_migRunning) return; RefreshStepperShape(); if (_hasPlacement) Go(4); else { ResetQueueForFreshRun(); Go(5); Migrate_Click(null, null); } };
 
             // placement wizard
             placeBack.Click += (s, e) => Go(3);
             // _migRunning stops a double click from starting two runs. The queue is reset before
             // Go(5) so the run screen never shows entries left from an earlier run.
-            placeStart.Click += (s, e) => { if (_migRunning) return; ResetQueueForFreshRun(); Go(5); StartMigration(); };
+            placeStart.Click += (s, e) => { if (_migRunning) return; ResetQueueForFreshRun(); Go(5); Migrate_Click(null, null); };
             btnSpread.Click += (s, e) => SpreadEvenly();
             // An empty target id leaves the choice of node to the migration instead of fixing one
             // here.
@@ -121,7 +121,7 @@ namespace TorleRel
             { if (!_migRunning) return; _cancelRequested = true; cancelMig.IsEnabled = false; AddLog("w", "system", "cancelling - stopping current operation (may take a moment) ..."); Task.Run(() => { try { _host?.CancelCurrent(); } catch { } }); };
             closeBtn.Click += (s, e) => Close();
             // Retry does not reset the queue, unlike the start buttons.
-            retryBtn.Click += (s, e) => { if (_migRunning) return; StartMigration(); };
+            retryBtn.Click += (s, e) => { if (_migRunning) return; Migrate_Click(null, null); };
             btnSaveReport.Click += (s, e) => SaveMigrationReport();
             btnExportLog.Click += (s, e) =>
             {

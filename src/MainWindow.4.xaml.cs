@@ -140,7 +140,7 @@ namespace TorleRel
             if (_migRunning) { AddLog("w", "system", "can't roll back while a migration is running - cancel it first."); return; }
 
             // VMID comes from THIS RUN's record, never a guess.
-            var rec = _report.FirstOrDefault(r => r.VmName == item.Name);
+            var rec = _report.FirstOrDefault(r => r.Name == item.Name);
             int vmid = rec != null ? rec.TgtVmId : 0;
             string node = rec != null ? (rec.TgtNode ?? "") : "";
             int driveCount = item.Row?.DiskFiles?.Length ?? 0;
@@ -170,7 +170,7 @@ namespace TorleRel
                 item.St.Text = "rolled back"; item.St.Foreground = bDim; item.Pb.Value = 0; item.Done = false;
                 item.RollBtn.Visibility = Visibility.Collapsed;
                 // Keep the report honest - the record no longer describes real state.
-                var r = _report.FirstOrDefault(x => x.VmName == item.Name);
+                var r = _report.FirstOrDefault(x => x.Name == item.Name);
                 if (r != null) r.Status = "Rolled back";
             }
             catch (Exception ex) {

@@ -30,7 +30,7 @@ namespace TorleRel
             var L = LicenseGate.Read();
             // Unlicensed with no trial uses left blocks before anything is logged or touched; the
             // flag is released first because the early return skips the outer finally.
-            if (!L.Licensed && L.TrialRemaining <= 0) { _migRunning = false; ShowLicenseDialog(required: true); return; }
+            if (!L.Licensed && L.TrialRemaining <= 0) { _migRunning = false; ShowLicenseDialog(trialExhausted: true); return; }
             // Licensed runs get int.MaxValue so the per-VM trial check never trips; unlicensed
             // runs count down locally alongside the stored count.
             int trialLeft = L.Licensed ? int.MaxValue : L.TrialRemaining;

@@ -17,6 +17,7 @@ using System.Windows.Media;
 using System.Windows.Media.Effects;
 using System.Windows.Shapes;
 using System.Windows.Threading;
+using VeltaRel.Bravevan;
 
 namespace TorleRel
 {
@@ -160,7 +161,7 @@ namespace TorleRel
                 srcPass.Password = System.Environment.GetEnvironmentVariable("BRAVEVAN_TEST_PASS") ?? "";
                 // Connecting waits for Loaded so the window and its controls exist before the
                 // connect writes status text into them.
-                Loaded += (s, e) => ConnectLive();
+                Loaded += (s, e) => BeginEngineConnect(false);
             }
             string ts = System.Environment.GetEnvironmentVariable("BRAVEVAN_TEST_SCREEN");
             int ti;

@@ -61,6 +61,142 @@ namespace TorleRel {
     /// </summary>
     public partial class MainWindow : System.Windows.Window, System.Windows.Markup.IComponentConnector, System.Windows.Markup.IStyleConnector {
         
+        internal System.Windows.Controls.TextBlock verText;
+        internal System.Windows.Controls.Border licBadge;
+        internal System.Windows.Controls.TextBlock licBadgeText;
+        internal System.Windows.Controls.Button btnAbout;
+        internal System.Windows.Controls.Button btnMin;
+        internal System.Windows.Controls.Button btnMax;
+        internal System.Windows.Controls.Button btnClose;
+        internal System.Windows.Controls.Primitives.UniformGrid stepperGrid;
+        internal System.Windows.Controls.Border stepBg1;
+        internal System.Windows.Controls.Border stepNum1;
+        internal System.Windows.Controls.TextBlock stepNumT1;
+        internal System.Windows.Controls.TextBlock stepLbl1;
+        internal System.Windows.Shapes.Rectangle stepUl1;
+        internal System.Windows.Controls.Border stepBg2;
+        internal System.Windows.Controls.Border stepNum2;
+        internal System.Windows.Controls.TextBlock stepNumT2;
+        internal System.Windows.Controls.TextBlock stepLbl2;
+        internal System.Windows.Shapes.Rectangle stepUl2;
+        internal System.Windows.Controls.Border stepBg3;
+        internal System.Windows.Controls.Border stepNum3;
+        internal System.Windows.Controls.TextBlock stepNumT3;
+        internal System.Windows.Controls.TextBlock stepLbl3;
+        internal System.Windows.Shapes.Rectangle stepUl3;
+        internal System.Windows.Controls.Border stepBg4;
+        internal System.Windows.Controls.Border stepNum4;
+        internal System.Windows.Controls.TextBlock stepNumT4;
+        internal System.Windows.Controls.TextBlock stepLbl4;
+        internal System.Windows.Shapes.Rectangle stepUl4;
+        internal System.Windows.Controls.Border stepBg5;
+        internal System.Windows.Controls.Border stepNum5;
+        internal System.Windows.Controls.TextBlock stepNumT5;
+        internal System.Windows.Controls.TextBlock stepLbl5;
+        internal System.Windows.Shapes.Rectangle stepUl5;
+        internal System.Windows.Controls.Grid screen1;
+        internal System.Windows.Controls.RadioButton modeLive;
+        internal System.Windows.Controls.RadioButton modeFile;
+        internal System.Windows.Controls.Border cardLive;
+        internal System.Windows.Controls.TextBox srcHost;
+        internal System.Windows.Controls.TextBox srcPort;
+        internal System.Windows.Controls.TextBox srcUser;
+        internal System.Windows.Controls.PasswordBox srcPass;
+        internal System.Windows.Shapes.Ellipse statusDot;
+        internal System.Windows.Controls.Grid authGlyph;
+        internal System.Windows.Controls.TextBox connState;
+        internal System.Windows.Controls.Button btnConnect;
+        internal System.Windows.Controls.Border cardFile;
+        internal System.Windows.Controls.TextBox filePath;
+        internal System.Windows.Controls.Button btnBrowse;
+        internal System.Windows.Controls.Button btnBrowseFolder;
+        internal System.Windows.Controls.TextBlock fileFound;
+        internal System.Windows.Controls.Button btnScanFile;
+        internal System.Windows.Controls.Grid screen2;
+        internal System.Windows.Controls.TextBox assessConn;
+        internal System.Windows.Controls.DataGrid grid;
+        internal System.Windows.Controls.TextBlock moreRow;
+        internal System.Windows.Controls.TextBox selSummary;
+        internal System.Windows.Controls.StackPanel selWhyPanel;
+        internal System.Windows.Controls.Button reassess;
+        internal System.Windows.Controls.Button toTarget;
+        internal System.Windows.Controls.Grid screen3;
+        internal System.Windows.Controls.TextBox pveHost;
+        internal System.Windows.Controls.TextBox pvePort;
+        internal System.Windows.Controls.RadioButton authPass;
+        internal System.Windows.Controls.RadioButton authToken;
+        internal System.Windows.Controls.TextBox pveUser;
+        internal System.Windows.Controls.StackPanel passPanel;
+        internal System.Windows.Controls.PasswordBox pvePass;
+        internal System.Windows.Controls.Grid tokenPanel;
+        internal System.Windows.Controls.TextBox tokenName;
+        internal System.Windows.Controls.PasswordBox tokenSecret;
+        internal System.Windows.Controls.StackPanel sshKeySection;
+        internal System.Windows.Controls.TextBox sshKeyPath;
+        internal System.Windows.Controls.Button btnBrowseKey;
+        internal System.Windows.Controls.TextBox sshUser;
+        internal System.Windows.Controls.Button btnPveLoad;
+        internal System.Windows.Controls.TextBlock pveState;
+        internal System.Windows.Controls.StackPanel storageSection;
+        internal System.Windows.Controls.ComboBox storageCombo;
+        internal System.Windows.Controls.TextBlock storageHint;
+        internal System.Windows.Controls.StackPanel defaultSwitchSection;
+        internal System.Windows.Controls.ComboBox switchCombo;
+        internal System.Windows.Controls.StackPanel netMapSection;
+        internal System.Windows.Controls.StackPanel netMapPanel;
+        internal System.Windows.Controls.TextBlock clusterHint;
+        internal System.Windows.Controls.TextBox workDir;
+        internal System.Windows.Controls.Button btnBrowseWork;
+        internal System.Windows.Controls.TextBlock workDirSpace;
+        internal System.Windows.Controls.CheckBox chkPowerOn;
+        internal System.Windows.Controls.CheckBox chkReplace;
+        internal System.Windows.Controls.CheckBox chkQuarantine;
+        internal System.Windows.Controls.Button backToAssess;
+        internal System.Windows.Controls.Button startMig;
+        internal System.Windows.Controls.Grid screen4;
+        internal System.Windows.Controls.TextBlock migHeading;
+        internal System.Windows.Controls.Button cancelMig;
+        internal System.Windows.Controls.Button retryBtn;
+        internal System.Windows.Controls.StackPanel queuePanel;
+        internal System.Windows.Controls.RichTextBox logBox;
+        internal System.Windows.Controls.StackPanel summaryPanel;
+        internal System.Windows.Controls.Button backToTarget;
+        internal System.Windows.Controls.Button btnSaveReport;
+        internal System.Windows.Controls.Button btnExportLog;
+        internal System.Windows.Controls.Button closeBtn;
+        internal System.Windows.Controls.Grid screen5;
+        internal System.Windows.Controls.Border placeBanner;
+        internal System.Windows.Controls.TextBlock placeHeading;
+        internal System.Windows.Controls.TextBlock placeSub;
+        internal System.Windows.Controls.Border placeAssignBar;
+        internal System.Windows.Controls.Button btnSpread;
+        internal System.Windows.Controls.ComboBox cboSetAll;
+        internal System.Windows.Controls.Button btnLetDecide;
+        internal System.Windows.Controls.Border placeTablePanel;
+        internal System.Windows.Controls.TextBlock placeTargetHdr;
+        internal System.Windows.Controls.StackPanel placeList;
+        internal System.Windows.Controls.ItemsControl placeCards;
+        internal System.Windows.Controls.Border placeNothingPanel;
+        internal System.Windows.Controls.TextBlock placeNothingHead;
+        internal System.Windows.Controls.TextBlock placeNothingBody;
+        internal System.Windows.Controls.Button placeBack;
+        internal System.Windows.Controls.Button placeStart;
+        private bool _contentLoaded;
+        
+        /// <summary>
+        /// InitializeComponent
+        /// </summary>
+        [System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [System.CodeDom.Compiler.GeneratedCodeAttribute("PresentationBuildTasks", "9.0.20.0")]
+        public void InitializeComponent() {
+            if (_contentLoaded) {
+                return;
+            }
+            _contentLoaded = true;
+            System.Uri resourceLocater = new System.Uri("/TorleRel;component/mainwindow.xaml", System.UriKind.Relative);
+            System.Windows.Application.LoadComponent(this, resourceLocater);
+        }
+        
         [System.Diagnostics.DebuggerNonUserCodeAttribute()]
         [System.CodeDom.Compiler.GeneratedCodeAttribute("PresentationBuildTasks", "9.0.20.0")]
         [System.ComponentModel.EditorBrowsableAttribute(System.ComponentModel.EditorBrowsableState.Never)]
