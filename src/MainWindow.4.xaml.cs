@@ -95,6 +95,7 @@ namespace TorleRel
                 // A bridge is preselected only when none is selected yet. Storage, by contrast,
                 // always goes back to the first entry.
                 if (switchCombo.Items.Count > 0 && switchCombo.SelectedIndex < 0) switchCombo.SelectedIndex = 0;
+                BuildNetMap();
 
                 var eligible = EligibleStorages();
                 storageCombo.Items.Clear();
