@@ -38,7 +38,8 @@ namespace VeltaRel.Bravevan
         public PowerShellHost()
         {
             var iss = InitialSessionState.CreateDefault2();
-            iss.ExecutionPolicy = Microsoft.PowerShell.ExecutionPolicy.Bypass;
+            // Windows refuses script modules under its default policy; other systems have none to set.
+            if (OperatingSystem.IsWindows()) iss.ExecutionPolicy = Microsoft.PowerShell.ExecutionPolicy.Bypass;
             iss.ImportPSModule("Bravevan");
             _rs = RunspaceFactory.CreateRunspace(iss);
             _rs.Open();
@@ -63,7 +64,7 @@ namespace VeltaRel.Bravevan
                         onLog?.Invoke(line);
                     };
                     lock (_gate) _current = ps;
-                    try { return ps.Invoke(); }
+                    try { return new Collection<PSObject>(ps.EndInvoke(ps.BeginInvoke()).ToList()); }
                     finally { lock (_gate) _current = null; }
                 }
             });
@@ -72,9 +73,8 @@ namespace VeltaRel.Bravevan
         // Stops the running command; the awaiting caller sees the pipeline stop as an exception.
         public void CancelCurrent()
         {
-            PowerShell ps;
-            lock (_gate) ps = _current;
-            ps?.Stop();
+            // under the lock, so the command is not disposed while the stop is still settling
+            lock (_gate) _current?.Stop();
         }
 
         // Runs the engine's source connect and keeps its rows for ScanAsync; returns its log lines.
