@@ -68,7 +68,7 @@ namespace TorleRel.Tests
         }
 
         [Fact]
-        public async Task ConnectingASourceReturnsItsVmsAndAWrongPasswordIsTheLoginError()
+        public async Task ConnectingASourceReturnsItsVmsAndTellsALoginErrorFromAnUnknownHost()
         {
             var rows = await ConnectSource("Lab-Source-1!");
             Assert.Equal(5, rows.Count);
@@ -77,6 +77,9 @@ namespace TorleRel.Tests
 
             var ex = await Assert.ThrowsAnyAsync<RuntimeException>(() => ConnectSource("wrong"));
             Assert.Contains("incorrect user name or password", ex.Message);
+            var unknown = await Assert.ThrowsAnyAsync<RuntimeException>(() => Run("Invoke-BravevanConnect", new Dictionary<string, object> {
+                { "Server", "nowhere.lab" }, { "Port", 443 }, { "Credential", new PSCredential("u", new NetworkCredential("", "p").SecurePassword) } }));
+            Assert.Contains("no such host", unknown.Message);
         }
 
         [Fact]
