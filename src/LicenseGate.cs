@@ -32,7 +32,7 @@ namespace TorleRel
         public static Info Read()
         {
             var s = Load();
-            int used; int.TryParse(s.TryGetValue("trialUsed", out var u) ? u : "0", out used);
+            int used = TrialUsed(s);
             bool licensed = s.TryGetValue("licensed", out var l) && l == "1";
             return new Info
             {
@@ -45,8 +45,7 @@ namespace TorleRel
         public static void RecordMigration()
         {
             var s = Load();
-            int used; int.TryParse(s.TryGetValue("trialUsed", out var u) ? u : "0", out used);
-            s["trialUsed"] = (used + 1).ToString();
+            s["trialUsed"] = (TrialUsed(s) + 1).ToString();
             Save(s);
         }
 
@@ -72,7 +71,7 @@ namespace TorleRel
                             if (doc.RootElement.TryGetProperty("message", out var m) && m.ValueKind == JsonValueKind.String) msg = m.GetString();
                         }
                     }
-                    catch (JsonException) { ok = false; }
+                    catch (JsonException) { }
                     if (!resp.IsSuccessStatusCode) ok = false;
                     if (!ok) return new Result { Ok = false, Message = msg };
                     var s = Load();
@@ -85,6 +84,12 @@ namespace TorleRel
             {
                 return new Result { Ok = false, Message = "no answer from the license server: " + (ex.InnerException?.Message ?? ex.Message) };
             }
+        }
+
+        private static int TrialUsed(Dictionary<string, string> s)
+        {
+            int used; int.TryParse(s.TryGetValue("trialUsed", out var u) ? u : "0", out used);
+            return used;
         }
 
         private static Dictionary<string, string> Load()

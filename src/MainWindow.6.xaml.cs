@@ -82,8 +82,8 @@ namespace TorleRel
         void AddLog(string tag, string who, string msg)
         {
             string hex = tag == "o" ? "#34D07F" : tag == "w" ? "#F0A52A" : tag == "i" ? "#2FD6EE" : "#C6D0DE";
-            string line = DateTime.Now.ToString("HH:mm:ss") + "  [" + who + "] " + msg;
-            AddLogLine(logBox, DateTime.Now.ToString("HH:mm:ss") + "  " + who, msg, B(hex));
+            string time = DateTime.Now.ToString("HH:mm:ss"), line = time + "  [" + who + "] " + msg;
+            AddLogLine(logBox, time + "  " + who, msg, B(hex));
             logBox.ScrollToEnd();
             _logText.AppendLine(line);
             try { File.AppendAllText(_logFile, DateTime.Now.ToString("yyyy-MM-dd ") + line + "  (" + Environment.UserName + "@" + Environment.MachineName + ")" + Environment.NewLine); } catch { }
@@ -310,14 +310,16 @@ namespace TorleRel
         {
             var o = res?.LastOrDefault();
             if (o == null) return;
+            string err = Field("Error", o), node = Field("Node", o), storage = Field("Storage", o), format = Field("Format", o);
             rec.EngineStatus = Field("Status", o);
-            if (Field("Error", o).Length > 0) rec.Error = Field("Error", o);
+            if (err.Length > 0) rec.Error = err;
             int.TryParse(Field("VmId", o), out rec.TgtVmId);
             int.TryParse(Field("DataDisks", o), out rec.TgtDataDisks);
             rec.HasTarget = rec.TgtVmId > 0;
-            if (Field("Node", o).Length > 0) rec.TgtNode = Field("Node", o);
-            if (Field("Storage", o).Length > 0) rec.TgtStorage = Field("Storage", o);
-            if (Field("Format", o).Length > 0) rec.VhdxFormat = Field("Format", o);
+            // the engine's answer wins; what was planned stays where it says nothing
+            if (node.Length > 0) rec.TgtNode = node;
+            if (storage.Length > 0) rec.TgtStorage = storage;
+            if (format.Length > 0) rec.VhdxFormat = format;
             rec.TgtVhdx = Field("Disk", o); rec.TgtFirmware = Field("Firmware", o);
             rec.TgtController = Field("Controller", o); rec.TgtState = Field("State", o);
         }

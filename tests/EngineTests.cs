@@ -132,7 +132,8 @@ namespace TorleRel.Tests
             await ConnectTarget("pve1.lab", "pve-lab-pass");
             Environment.SetEnvironmentVariable("BRAVEVAN_STANDIN_DELAY_MS", "1500");
             var run = Migrate("web01");
-            while (!run.IsCompleted && !_log.ToList().Any(l => l.Level == "COPYINFO")) await Task.Delay(20);
+            bool copying() { lock (_log) return _log.Any(l => l.Level == "COPYINFO"); }
+            while (!run.IsCompleted && !copying()) await Task.Delay(20);
             _host.CancelCurrent();
             await Assert.ThrowsAsync<PipelineStoppedException>(() => run);
             Assert.DoesNotContain("web01", File.ReadAllText(Path.Combine(_sites, "pve1.lab.json")));
