@@ -30,12 +30,13 @@ namespace TorleRel
                 _stepNum[i].Background = done ? bGreen : (cur ? bCyan : bTrans);
                 _stepNum[i].BorderBrush = done ? bGreen : (cur ? bCyan : bLine);
                 _stepNum[i].Effect = cur ? Glow("#2FD6EE", 14) : null;
-                _stepNumT[i].Text = done ? CHK : (i + 1).ToString();
+                // numbered as shown: without Placement, Migrate is step 4
+                _stepNumT[i].Text = done ? CHK : (i < 4 || _hasPlacement ? i + 1 : i).ToString();
                 _stepNumT[i].Foreground = done || cur ? bActive : bDim;
                 _stepLbl[i].Foreground = cur ? bWhite : (done ? bGreen : bDim);
                 _stepUl[i].Fill = cur ? bCyan : (done ? bGreen : bTrans);
             }
-            if (n == 3) BuildNetMap();
+            if (n == 3) { BuildNetMap(); UpdateWorkDirSpace(); CheckDest(); }
             if (n == 4) PopulatePlacement();
         }
 
@@ -63,6 +64,7 @@ namespace TorleRel
             _hasPlacement = _placeMode != "none";
             _stepBg[3].Visibility = _hasPlacement ? Visibility.Visible : Visibility.Collapsed;
             stepperGrid.Columns = _hasPlacement ? 5 : 4;
+            _stepNumT[4].Text = (_hasPlacement ? 5 : 4).ToString();
             UpdateStorageHint();
         }
 
@@ -262,7 +264,8 @@ namespace TorleRel
         string ColorForId(string id) => _placeTargets.FirstOrDefault(t => t.Id == id)?.ColorHex ?? "#5B6980";
 
         // ── network map ──────────────────────────────────────────────
-        // One row per source network of the selected VMs, each with a bridge; choices are kept by network.
+        // One row per source network of the selected VMs; a row left empty follows the default bridge,
+        // and a bridge the user picked is kept by network.
         void BuildNetMap()
         {
             var bridges = switchCombo.Items.Cast<object>().Select(x => x.ToString()).ToList();
@@ -278,7 +281,7 @@ namespace TorleRel
                 var combo = new ComboBox { MinWidth = 180 };
                 foreach (var b in bridges) combo.Items.Add(b);
                 string prev;
-                combo.SelectedIndex = old.TryGetValue(net, out prev) && bridges.Contains(prev) ? bridges.IndexOf(prev) : Math.Max(0, switchCombo.SelectedIndex);
+                combo.SelectedIndex = old.TryGetValue(net, out prev) && bridges.Contains(prev) ? bridges.IndexOf(prev) : -1;
                 var label = new TextBlock { Text = net + "  " + ARR, Foreground = bWhite, VerticalAlignment = VerticalAlignment.Center };
                 Grid.SetColumn(combo, 1);
                 g.Children.Add(label); g.Children.Add(combo);
