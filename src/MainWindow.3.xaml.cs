@@ -253,9 +253,10 @@ namespace TorleRel
                 string best = _placeTargets[0].Id; double bestUtil = double.MaxValue;
                 foreach (var t in _placeTargets)
                 {
-                    // A target whose free capacity is unknown counts as 1000 GB.
-                    double cap = byNode ? Math.Max(1, t.MemFreeGB > 0 ? t.MemFreeGB : 1000) : Math.Max(1, t.FreeGB > 0 ? t.FreeGB : 1000);
-                    double util = used[t.Id] / cap;
+                    // A target whose free capacity is unknown counts as 1000 GB; one with none free is
+                    // full and is never picked while another target is.
+                    double cap = byNode ? (t.MemFreeGB >= 0 ? t.MemFreeGB : 1000) : (t.FreeGB >= 0 ? t.FreeGB : 1000);
+                    double util = cap > 0 ? used[t.Id] / Math.Max(1, cap) : double.MaxValue;
                     if (util < bestUtil) { bestUtil = util; best = t.Id; }
                 }
                 // Choices are keyed by the VmRow itself, so ApplyTargets can look them up without

@@ -401,8 +401,10 @@ namespace TorleRel
         // ---------------------------------------------------------------- copy progress
         private void StartCopyTimer()
         {
-            // Stopping first clears any earlier export or copy poller, since both share _copyTimer
+            // An export still running is closed out first, so its log line ends as "exported";
+            // stopping then clears any earlier export or copy poller, since both share _copyTimer
             // and _copyLogRun.
+            FinishExport();
             StopCopyTimer();
             _copying = true; _copyGot = 0;
             if (_activeItem != null) _activeItem.St.Text = "copying...";
