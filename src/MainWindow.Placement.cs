@@ -1,16 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Runtime.CompilerServices;
-using System.Security.Cryptography.X509Certificates;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Effects;
-using System.Windows.Threading;
-using System.Management.Automation;
-using System.Management.Automation.Runspaces;
 using System.Windows.Shapes;
 
 namespace TorleRel
@@ -241,7 +235,7 @@ namespace TorleRel
         {
             bool byNode = _placeMode == "node";
             var used = _placeTargets.ToDictionary(t => t.Id, t => 0d);
-            Func<VmRow, double> weight = byNode ? (Func<VmRow, double>)VmRamGB : VmSizeGB;
+            Func<VmRow, double> weight = byNode ? VmRamGB : VmSizeGB;
             // OrderByDescending is stable, so VMs of equal weight keep their list order and a
             // rerun gives the same spread.
             var ordered = _placeVms.Select((v, i) => new { v, i }).OrderByDescending(x => weight(x.v)).ToList();

@@ -3,10 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
-using System.Windows.Annotations;
-using System.Windows.Controls;
-using System.Windows.Diagnostics;
-using VeltaRel.Bravevan;
 
 namespace TorleRel
 {
