@@ -39,15 +39,15 @@ namespace TorleRel
             this._reportHvWhere = "Proxmox VE (" + pveHost + ")";
             // Items already Done from an earlier run are skipped, so Start after a partial failure
             // acts as a retry of the rest only.
-            int pending0 = _queue.Count(q => !q.Done);
-            int skipped0 = _queue.Count - pending0;
-            AddLog("t", "ready", "migrating " + pending0 + " VM(s) to " + pveHost + (skipped0 > 0 ? "  (retry - skipping " + skipped0 + " already done)" : "") + " ...");
+            int pending = _queue.Count(q => !q.Done);
+            int skipped = _queue.Count - pending;
+            AddLog("t", "ready", "migrating " + pending + " VM(s) to " + pveHost + (skipped > 0 ? "  (retry - skipping " + skipped + " already done)" : "") + " ...");
 
             // ---- storage write checks: per-storage worst-case write of the ticked VMs vs the free space that storage reports.
-            var mSel = _queue.Where(q => q.Row != null && q.Row.Sel && !q.Done).Select(q => q.Row).ToList();
+            var pendingRows = _queue.Where(q => q.Row != null && q.Row.Sel && !q.Done).Select(q => q.Row).ToList();
             // VMs with no resolvable storage group under "(none)", which never matches a real
             // storage name, so the batch blocks rather than guessing a target.
-            foreach (var grp in mSel.GroupBy(r => StorageForVm(r)?.Name ?? "(none)"))
+            foreach (var grp in pendingRows.GroupBy(r => StorageForVm(r)?.Name ?? "(none)"))
             {
                 var st = _pveStorages.FirstOrDefault(s => s.Name == grp.Key);
                 // Every early return here clears _migRunning by hand, since the try/finally that
@@ -77,11 +77,10 @@ namespace TorleRel
             Dictionary<VmRow, string> nodePlan = null;
             try
             {
-                var mSelRow2 = _queue.Where(q => q.Row != null && q.Row.Sel && !q.Done).Select(q => q.Row).ToList();
-                nodePlan = AssignNodes(mSelRow2);
+                nodePlan = AssignNodes(pendingRows);
                 // VMs with no planned node group under "", which is skipped below; RAM is advisory
                 // only and never blocks.
-                foreach (var grp in mSelRow2.GroupBy(r => nodePlan != null && nodePlan.ContainsKey(r) ? nodePlan[r] : "")) // per assigned node
+                foreach (var grp in pendingRows.GroupBy(r => nodePlan != null && nodePlan.ContainsKey(r) ? nodePlan[r] : "")) // per assigned node
                 {
                      double[] f;
                      // f[0] is the node's reported free RAM in GB; a negative value means unknown
@@ -97,8 +96,8 @@ namespace TorleRel
             try
             {
             this.EnsureHost();
-            var bridgePay = switchCombo.SelectedItem?.ToString() ?? "";
-            var pveNode0 = (_clusterNodes != null && _clusterNodes.Count > 0) ? _clusterNodes[0] : "";
+            var defaultBridge = switchCombo.SelectedItem?.ToString() ?? "";
+            var firstNode = (_clusterNodes != null && _clusterNodes.Count > 0) ? _clusterNodes[0] : "";
 
             // adapter -> target bridge map, captured once and applied uniformly.
             var networkMap = new System.Collections.Hashtable();
@@ -121,21 +120,21 @@ namespace TorleRel
                 // Status starts as "Failed" so a record upserted after an unexpected exit still
                 // shows a failure unless a branch overwrites it.
                 var rep = new MigrationRecord { Name = it.Name, Src = it.Row, Start = DateTime.Now, Status = "Failed" };
-                // recorded whatever the outcome — the report names the switch connection each copy ended up on
-                rep.NetMap = ResolveAppliedNetMap(it.Row, networkMap, bridgePay);
+                // recorded whatever the outcome — the report names the bridge each network ended up on
+                rep.NetMap = ResolveAppliedNetMap(it.Row, networkMap, defaultBridge);
                 it.IntegrityPassed = 0; it.IntegrityOther = 0; // live result tally for this VM
 
                 // Only the first disk file is checked for presence; a VM with none is recorded as
                 // Skipped.
-                var vhdx = it.Row?.DiskFiles == null ? null : it.Row.DiskFiles.FirstOrDefault();
-                if (string.IsNullOrEmpty(vhdx))
+                var firstDisk = it.Row?.DiskFiles == null ? null : it.Row.DiskFiles.FirstOrDefault();
+                if (string.IsNullOrEmpty(firstDisk))
                 { it.St.Text = "skipped"; it.St.Foreground = bDim; AddLog("w", it.Name, "no source disk on this VM - nothing to migrate"); rep.Status = "Skipped"; rep.Error = "no source disk"; rep.End = DateTime.Now; UpsertReport(rep); continue; }
 
-                var node = (nodePlan != null && it.Row != null && nodePlan.ContainsKey(it.Row)) ? nodePlan[it.Row] : pveNode0;
+                var node = (nodePlan != null && it.Row != null && nodePlan.ContainsKey(it.Row)) ? nodePlan[it.Row] : firstNode;
                 var storage = StorageForVm(it.Row) ?? this.SelectedStorage();
                 if (string.IsNullOrEmpty(node) || storage == null)
                 { it.St.Text = "skipped"; it.St.Foreground = bDim; AddLog("w", it.Name, "no target node/storage resolved - reconnect on the Target screen and retry"); rep.Status = "Skipped"; rep.Error = "no target node/storage"; rep.End = DateTime.Now; UpsertReport(rep); continue; }
-                rep.TgtNode = node; rep.TgtStorage = storage.Name; rep.VhdxFormat = storage.Format;
+                rep.TgtNode = node; rep.TgtStorage = storage.Name; rep.DiskFormat = storage.Format;
 
                 // SSH to the data plane: use the node address the cluster reported
                 var nodeAddr = _pveNodes.FirstOrDefault(n => n.Name == node)?.Address;
@@ -152,7 +151,7 @@ namespace TorleRel
                     ["WorkDir"] = workDir,
                     ["NodeAddress"] = nodeAddr,
                     ["SshUser"] = string.IsNullOrWhiteSpace(this.sshUser.Text) ? "root" : this.sshUser.Text.Trim(),
-                    ["Bridge"] = bridgePay,
+                    ["Bridge"] = defaultBridge,
                     ["NetworkMap"] = networkMap,
                     ["StartAfter"] = chkPowerOn.IsChecked == true,
                     ["QuarantineSource"] = chkQuarantine.IsChecked == true,

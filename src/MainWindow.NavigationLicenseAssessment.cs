@@ -18,11 +18,11 @@ namespace TorleRel
         void WireNav()
         {
             // clicking a step circle jumps to that step
-            for (int b = 1; b <= 5; b++)
+            for (int b = 1; b <= _stepBg.Length; b++)
             {
-                // Copies the loop variable so each handler keeps its own step number; this matters
-                // on older C# compilers, where capturing b directly would leave every circle
-                // jumping to the step after the last one.
+                // Copies the loop variable so each handler keeps its own step number; a for loop
+                // shares one variable across iterations, so capturing b directly would leave every
+                // circle jumping to the step after the last one.
                 int t = b;
                 _stepBg[b - 1].MouseLeftButtonUp += (s, e) => Go(t);
             }

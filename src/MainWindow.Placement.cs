@@ -120,19 +120,19 @@ namespace TorleRel
             placeBanner.Background = B(byNode ? "#0F1E17" : "#0C1A22");
 
             // Banner: icon + a plain-English explanation, with the capacity note.
-            var bd = new DockPanel { VerticalAlignment = VerticalAlignment.Center, LastChildFill = true };
-            var bic = new Border { Width = 26, Height = 26, CornerRadius = new CornerRadius(13), BorderThickness = new Thickness(1.5), BorderBrush = B(byNode ? "#34D07F" : "#2FD6EE"), Margin = new Thickness(0, 0, 12, 0), VerticalAlignment = VerticalAlignment.Center };
-            bic.Child = new TextBlock { Text = byNode ? "✓" : "▣", Foreground = B(byNode ? "#34D07F" : "#2FD6EE"), FontWeight = FontWeights.Bold, FontSize = 13, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
-            DockPanel.SetDock(bic, Dock.Left); bd.Children.Add(bic);
+            var banner = new DockPanel { VerticalAlignment = VerticalAlignment.Center, LastChildFill = true };
+            var icon = new Border { Width = 26, Height = 26, CornerRadius = new CornerRadius(13), BorderThickness = new Thickness(1.5), BorderBrush = B(byNode ? "#34D07F" : "#2FD6EE"), Margin = new Thickness(0, 0, 12, 0), VerticalAlignment = VerticalAlignment.Center };
+            icon.Child = new TextBlock { Text = byNode ? "✓" : "▣", Foreground = B(byNode ? "#34D07F" : "#2FD6EE"), FontWeight = FontWeights.Bold, FontSize = 13, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
+            DockPanel.SetDock(icon, Dock.Left); banner.Children.Add(icon);
             // Node mode reports on the shared storage and storage mode reports on host RAM, which
             // is the resource the targets share in each mode.
             string capNote = (byNode ? SharedStorageNote() : HostRamNote()).Trim();
-            bd.Children.Add(new TextBlock { VerticalAlignment = VerticalAlignment.Center, FontSize = 13, Foreground = B("#8A98AC"), TextWrapping = TextWrapping.Wrap,
+            banner.Children.Add(new TextBlock { VerticalAlignment = VerticalAlignment.Center, FontSize = 13, Foreground = B("#8A98AC"), TextWrapping = TextWrapping.Wrap,
                 Text = (byNode
                     ? "Proxmox VE cluster — " + _placeTargets.Count + " nodes. Disks land on the shared storage picked on the Target step, so any node can run any VM; pick where each one lives."
                     : "Standalone node — " + _placeTargets.Count + " storages accept VM disks. Each VM's disks land on the storage you pick; the tool flags a storage before it overfills.")
                     + (capNote.Length > 0 ? "\n" + capNote : "") });
-            placeBanner.Child = bd;
+            placeBanner.Child = banner;
             placeHeading.Text = byNode ? "Place each VM on a node" : "Place each VM on a storage";
             placeSub.Text = byNode
                 ? "Every VM is created directly on the node you choose; its disks go to the shared storage. Spread the batch across the cluster, or send specific VMs to specific nodes."
@@ -176,15 +176,13 @@ namespace TorleRel
                 foreach (var n in _placeTargets) combo.Items.Add(byNode ? n.Primary : n.Primary + "   ·   " + (n.FreeGB >= 0 ? FmtGB(n.FreeGB) + " free" : n.Sub));
                 combo.SelectedIndex = IndexOfTargetId(v.Target);
                 PaintDot(dot, ColorForId(v.Target));
-                // These locals fix the row and dot that the handler below updates.
-                var capturedVm = v; var capturedDot = dot;
                 combo.SelectionChanged += (s2, e2) =>
                 {
                     // Set during ApplyTargets so that bulk updates do not redraw the cards once
                     // per row.
                     if (_placeUpdating) return;
-                    capturedVm.Target = IdAtIndex(combo.SelectedIndex);
-                    PaintDot(capturedDot, ColorForId(capturedVm.Target));
+                    v.Target = IdAtIndex(combo.SelectedIndex);
+                    PaintDot(dot, ColorForId(v.Target));
                     RenderPlaceCards();
                 };
                 placeSp.Children.Add(dot); placeSp.Children.Add(combo);
@@ -303,11 +301,11 @@ namespace TorleRel
             }
             // VMs with no target get one grey card, so the batch total still adds up across the
             // cards.
-            int un = _placeVms.Count(v => string.IsNullOrEmpty(v.Target));
-            if (un > 0)
+            int unassigned = _placeVms.Count(v => string.IsNullOrEmpty(v.Target));
+            if (unassigned > 0)
             {
-                double lu = _placeVms.Where(v => string.IsNullOrEmpty(v.Target)).Sum(v => VmSizeGB(v));
-                placeCards.Items.Add(BuildCard("#5B6980", byNode ? "auto — most free RAM" : (SelectedStorage()?.Name ?? "target-step storage"), "", un, lu, false, lu / maxLoad * 100, byNode ? "chosen at migration" : "from the Target step"));
+                double unassignedLoad = _placeVms.Where(v => string.IsNullOrEmpty(v.Target)).Sum(v => VmSizeGB(v));
+                placeCards.Items.Add(BuildCard("#5B6980", byNode ? "auto — most free RAM" : (SelectedStorage()?.Name ?? "target-step storage"), "", unassigned, unassignedLoad, false, unassignedLoad / maxLoad * 100, byNode ? "chosen at migration" : "from the Target step"));
             }
         }
 
@@ -326,21 +324,21 @@ namespace TorleRel
             if (ramLine != null)
                 col.Children.Add(new TextBlock { Text = ramLine, Foreground = ramOver ? B("#FF5A5A") : B("#8A98AC"), FontFamily = new FontFamily("Consolas"), FontSize = 11.5, FontWeight = ramOver ? FontWeights.SemiBold : FontWeights.Normal, Margin = new Thickness(0, 7, 0, 0) });
             var track = new Border { Height = 7, CornerRadius = new CornerRadius(4), Background = B("#0B0F17"), BorderBrush = B("#2A3648"), BorderThickness = new Thickness(1), Margin = new Thickness(0, 9, 0, 8), ClipToBounds = true };
-            var grid = new Grid();
+            var barGrid = new Grid();
             // The value is clamped to 0–100 because both star columns must stay non-negative, and
             // together they always sum to 100.
             double fill = Math.Max(0, Math.Min(100, pct));
-            grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(fill, GridUnitType.Star) });
-            grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(100 - fill, GridUnitType.Star) });
+            barGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(fill, GridUnitType.Star) });
+            barGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(100 - fill, GridUnitType.Star) });
             var fillBar = new Border { CornerRadius = new CornerRadius(4), Background = new SolidColorBrush(over ? (Color)ColorConverter.ConvertFromString("#FF5A5A") : c) };
-            Grid.SetColumn(fillBar, 0); grid.Children.Add(fillBar);
-            track.Child = grid; col.Children.Add(track);
-            var meta2 = new DockPanel { LastChildFill = false };
+            Grid.SetColumn(fillBar, 0); barGrid.Children.Add(fillBar);
+            track.Child = barGrid; col.Children.Add(track);
+            var footer = new DockPanel { LastChildFill = false };
             var left = new TextBlock { Text = ((int)Math.Round(gb)) + " GB", Foreground = over ? B("#FF5A5A") : B("#8A98AC"), FontFamily = new FontFamily("Consolas"), FontSize = 11.5, FontWeight = over ? FontWeights.SemiBold : FontWeights.Normal };
-            DockPanel.SetDock(left, Dock.Left); meta2.Children.Add(left);
+            DockPanel.SetDock(left, Dock.Left); footer.Children.Add(left);
             var right = new TextBlock { Text = meta, Foreground = B("#5B6980"), FontFamily = new FontFamily("Consolas"), FontSize = 11.5, Margin = new Thickness(8, 0, 0, 0), TextTrimming = TextTrimming.CharacterEllipsis };
-            DockPanel.SetDock(right, Dock.Right); meta2.Children.Add(right);
-            col.Children.Add(meta2);
+            DockPanel.SetDock(right, Dock.Right); footer.Children.Add(right);
+            col.Children.Add(footer);
             card.Child = col;
             return card;
         }

@@ -23,7 +23,7 @@ namespace TorleRel
             if (n != _cur && GuardBusy()) return;
             _cur = n;
             for (int i = 0; i < _screen.Length; i++) _screen[i].Visibility = i == n - 1 ? Visibility.Visible : Visibility.Collapsed;
-            for (int i = 0; i < 5; i++)
+            for (int i = 0; i < _stepNum.Length; i++)
             {
                 bool done = i < n - 1, cur = i == n - 1;
                 _stepBg[i].Background = cur ? bActive : bTrans;
@@ -164,8 +164,7 @@ namespace TorleRel
                 item.St = new TextBlock { Text = "queued", Foreground = bDim, VerticalAlignment = VerticalAlignment.Center, TextTrimming = TextTrimming.CharacterEllipsis };
                 item.RollBtn = new Button { Content = "Roll back", Visibility = Visibility.Collapsed, Margin = new Thickness(8, 0, 0, 0), Padding = new Thickness(10, 3, 10, 3) };
                 try { item.RollBtn.Style = (Style)FindResource("BtnGhost"); } catch { }
-                var captured = item;
-                item.RollBtn.Click += (s, e) => RollbackAsync(captured);
+                item.RollBtn.Click += (s, e) => RollbackAsync(item);
                 Grid.SetColumn(item.Pb, 1); Grid.SetColumn(item.St, 2); Grid.SetColumn(item.RollBtn, 3);
                 g.Children.Add(name); g.Children.Add(item.Pb); g.Children.Add(item.St); g.Children.Add(item.RollBtn);
                 queuePanel.Children.Add(g);
@@ -322,8 +321,8 @@ namespace TorleRel
             // the engine's answer wins; what was planned stays where it says nothing
             if (node.Length > 0) rec.TgtNode = node;
             if (storage.Length > 0) rec.TgtStorage = storage;
-            if (format.Length > 0) rec.VhdxFormat = format;
-            rec.TgtVhdx = Field("Disk", o); rec.TgtFirmware = Field("Firmware", o);
+            if (format.Length > 0) rec.DiskFormat = format;
+            rec.TgtDisk = Field("Disk", o); rec.TgtFirmware = Field("Firmware", o);
             rec.TgtController = Field("Controller", o); rec.TgtState = Field("State", o);
         }
 
@@ -344,7 +343,7 @@ namespace TorleRel
                 sb.AppendLine().AppendLine(r.Name + ": " + r.Status);
                 sb.AppendLine("  started " + r.Start.ToString("HH:mm:ss") + ", ended " + r.End.ToString("HH:mm:ss") + " (" + r.Duration.ToString(@"hh\:mm\:ss") + ")");
                 if (r.HasTarget)
-                    sb.AppendLine("  target VM " + r.TgtVmId + " on " + r.TgtNode + ", storage " + r.TgtStorage + " (" + r.VhdxFormat + "), disk " + r.TgtVhdx + ", "
+                    sb.AppendLine("  target VM " + r.TgtVmId + " on " + r.TgtNode + ", storage " + r.TgtStorage + " (" + r.DiskFormat + "), disk " + r.TgtDisk + ", "
                         + r.TgtDataDisks + " data disk(s), firmware " + r.TgtFirmware + ", controller " + r.TgtController + ", state " + r.TgtState);
                 foreach (var kv in r.NetMap) sb.AppendLine("  network " + kv.Key + " " + ARR + " " + kv.Value);
                 sb.AppendLine("  integrity checks: " + r.IntegrityPassed + " passed, " + r.IntegrityOther + " other");

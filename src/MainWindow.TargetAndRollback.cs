@@ -143,7 +143,7 @@ namespace TorleRel
             int driveCount = item.Row?.DiskFiles?.Length ?? 0;
             // A first disk path that starts with "[" is taken to mean the disks were quarantined,
             // and that decides whether the source is un-quarantined.
-            bool unquar = ((item.Row?.DiskFiles?.FirstOrDefault() ?? "")).StartsWith("[");
+            bool unquar = (item.Row?.DiskFiles?.FirstOrDefault() ?? "").StartsWith("[");
 
             if (!ConfirmRollback(item.Name, vmid, node, driveCount, unquar)) return;
 

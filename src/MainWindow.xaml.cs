@@ -119,7 +119,7 @@ namespace TorleRel
             _stepUl = new Rectangle[] { stepUl1, stepUl2, stepUl3, stepUl4, stepUl5 };
             // The array is indexed by wizard step, so the fourth stepper entry shows screen5 and
             // the fifth shows screen4; swapping these back changes which screen each step opens.
-            _screen = new Grid[] { screen1, screen2, screen3, screen5, screen4 }; // migrate now comes before target
+            _screen = new Grid[] { screen1, screen2, screen3, screen5, screen4 }; // placement now comes before migrate
 
             verText.Text = "  v" + System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.ToString(3);
             RefreshLicenseBadge();
@@ -183,7 +183,7 @@ namespace TorleRel
         // Read-only TextBox styled to blend in, but still selectable/copyable.
         private TextBox SelBox(string text, double size, Brush fg, FontWeight? weight = null, Thickness? margin = null)
         {
-            var tb = new TextBox
+            return new TextBox
             {
                 Text = text, IsReadOnly = true, IsReadOnlyCaretVisible = false,
                 AcceptsReturn = true, Margin = margin ?? new Thickness(0),
@@ -191,7 +191,6 @@ namespace TorleRel
                 TextWrapping = TextWrapping.Wrap, FontSize = size, Foreground = fg, FontWeight = weight ?? FontWeights.Normal,
                 IsTabStop = false, Cursor = Cursors.IBeam, SelectionBrush = B("#205E7C")
             };
-            return tb;
         }
         private static DropShadowEffect Glow(string hex, double blur) => new DropShadowEffect
         {
@@ -553,12 +552,11 @@ namespace TorleRel
             if (GuardBusy()) return;
             EnsureHost();
             connState.Text = "connecting to " + srcHost.Text.Trim() + "...";
-            var pw = srcPass.SecurePassword;
             var conn = new HvConnection
             {
                 Host = srcHost.Text.Trim(),
                 User = srcUser.Text.Trim(),
-                Password = pw,
+                Password = srcPass.SecurePassword,
                 Port = ParsePort(srcPort.Text.Trim(), 5985),
                 UseSsl = false,
                 TrustAnyCert = false,

@@ -590,7 +590,7 @@ namespace TorleRel {
             public string Error;
             public DateTime Start, End;
             public bool HasTarget;
-            public string EngineStatus, TgtState, TgtVhdx, VhdxFormat, TgtNode, TgtStorage;
+            public string EngineStatus, TgtState, TgtDisk, DiskFormat, TgtNode, TgtStorage;
             public string TgtFirmware, TgtController;
             public int TgtVmId, TgtDataDisks;
             public Dictionary<string, string> NetMap = new Dictionary<string, string>();
@@ -612,13 +612,13 @@ namespace TorleRel {
             {
                 var cred = new PSCredential(srcUser.Text.Trim(), srcPass.SecurePassword);
                 int port; if (!int.TryParse(srcPort.Text.Trim(), out port)) port = 443;
-                var pa = new Dictionary<string, object>
+                var connectArgs = new Dictionary<string, object>
                 {
                     { "Server", srcHost.Text.Trim() },
                     { "Port", port },
                     { "Credential", cred }
                 };
-                var raw = await _host.InvokeAsync("Invoke-BravevanConnect", pa, OnEngineLog);
+                var raw = await _host.InvokeAsync("Invoke-BravevanConnect", connectArgs, OnEngineLog);
                 var list = raw.Select(MapRow).ToList();
                 if (list.Count == 0)
                 {
