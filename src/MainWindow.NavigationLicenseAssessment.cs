@@ -74,12 +74,12 @@ namespace TorleRel
             };
             // changing a target connection setting invalidates the Proxmox read — Continue
             // must not skip checking, or the screen would advertise the OLD storages/networks
-            TextChangedEventHandler pveEdited = (s, e) => { if (_pveConnected) { _pveConnected = false; pveState.Foreground = B("#8A98AC"); pveState.Text = "settings changed — click Connect to target to re-read the target"; } };
+            TextChangedEventHandler pveEdited = (s, e) => { if (_pveConnected) { _pveConnected = false; pveState.Foreground = bDim; pveState.Text = "settings changed — click Connect to target to re-read the target"; } };
             pveHost.TextChanged += pveEdited; pvePort.TextChanged += pveEdited; pveUser.TextChanged += pveEdited; tokenName.TextChanged += pveEdited;
             // Same reset as pveEdited, repeated for the PasswordBox fields, which cannot share a
             // TextChangedEventHandler.
-            pvePass.PasswordChanged += (s, e) => { if (_pveConnected) { _pveConnected = false; pveState.Foreground = B("#8A98AC"); pveState.Text = "settings changed — click Connect to target to re-read the target"; } };
-            tokenSecret.PasswordChanged += (s, e) => { if (_pveConnected) { _pveConnected = false; pveState.Foreground = B("#8A98AC"); pveState.Text = "settings changed — click Connect to target to re-read the target"; } };
+            pvePass.PasswordChanged += (s, e) => { if (_pveConnected) { _pveConnected = false; pveState.Foreground = bDim; pveState.Text = "settings changed — click Connect to target to re-read the target"; } };
+            tokenSecret.PasswordChanged += (s, e) => { if (_pveConnected) { _pveConnected = false; pveState.Foreground = bDim; pveState.Text = "settings changed — click Connect to target to re-read the target"; } };
             storageCombo.SelectionChanged += (s, e) => UpdateStorageHint();
 
             backToAssess.Click += (s, e) => Go(2);
@@ -130,7 +130,7 @@ namespace TorleRel
                 var li = LicenseGate.Read();
                 // Errors while reading the licence are swallowed, so the badge simply keeps its
                 // previous text.
-                if (li.Licensed) { licBadgeText.Text = "LICENSED"; licBadgeText.Foreground = B("#34D07F"); licBadge.BorderBrush = B("#1F5A38"); licBadge.Background = B("#08160E"); }
+                if (li.Licensed) { licBadgeText.Text = "LICENSED"; licBadgeText.Foreground = bGreen; licBadge.BorderBrush = B("#1F5A38"); licBadge.Background = B("#08160E"); }
                 else { licBadgeText.Text = "UNLICENSED - TRIAL " + li.TrialUsed + "/" + li.TrialLimit; licBadgeText.Foreground = B("#F0A52A"); licBadge.BorderBrush = B("#5A4A1E"); licBadge.Background = B("#1E1806"); }
             }
             catch { }
@@ -158,12 +158,12 @@ namespace TorleRel
                 + "Broadcom/VMware, Microsoft, or Proxmox Server Solutions GmbH.";
             var panel = new StackPanel { Margin = new Thickness(22) };
             panel.Children.Add(SelBox("NorleNor™ V2V Migrator for Proxmox VE", 16, B("#E7EDF5"), FontWeights.Bold));
-            panel.Children.Add(SelBox("Version " + ver + "      © 2026 Example Software LLC", 12, B("#8A98AC"), null, new Thickness(0, 2, 0, 12)));
+            panel.Children.Add(SelBox("Version " + ver + "      © 2026 Example Software LLC", 12, bDim, null, new Thickness(0, 2, 0, 12)));
             var aboutLi = LicenseGate.Read();
             panel.Children.Add(SelBox(aboutLi.Licensed
                 ? "License:  ACTIVATED — this computer is licensed; the trial limit no longer applies"
                 : "License:  TRIAL — " + aboutLi.TrialUsed + " of " + aboutLi.TrialLimit + " free migration used on this computer (one, once; it does not renew)",
-                12, aboutLi.Licensed ? B("#34D07F") : B("#F0A52A"), FontWeights.SemiBold, new Thickness(0, 0, 0, 14)));
+                12, aboutLi.Licensed ? bGreen : B("#F0A52A"), FontWeights.SemiBold, new Thickness(0, 0, 0, 14)));
             panel.Children.Add(SelBox(licenses, 12, B("#C6D0DE"), null, new Thickness(0, 0, 0, 0)));
             var actBtn = new Button { Content = "Enter license key", MinWidth = 130, Margin = new Thickness(0, 0, 8, 0), Padding = new Thickness(14, 6, 14, 6) };
             // FindResource throws when a style key is missing, so each button falls back to the
@@ -221,10 +221,10 @@ namespace TorleRel
             // handler can compile against it.
             if (!li.Licensed)
             {
-                panel.Children.Add(SelBox("License key", 11, B("#8A98AC"), null, new Thickness(0, 0, 0, 4)));
+                panel.Children.Add(SelBox("License key", 11, bDim, null, new Thickness(0, 0, 0, 4)));
                 panel.Children.Add(keyBox);
             }
-            var statusTb = new TextBlock { Foreground = B("#8A98AC"), FontSize = 12, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 10, 0, 0) };
+            var statusTb = new TextBlock { Foreground = bDim, FontSize = 12, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 10, 0, 0) };
             panel.Children.Add(statusTb);
 
             var buyBtn = new Button { Content = "Buy a license", MinWidth = 120, Margin = new Thickness(0, 0, 8, 0), Padding = new Thickness(14, 6, 14, 6) };
@@ -243,7 +243,7 @@ namespace TorleRel
             closeBtn.Click += (s, ev) => win.Close();
             actBtn.Click += (s, ev) =>
             {
-                actBtn.IsEnabled = false; statusTb.Foreground = B("#8A98AC"); statusTb.Text = "Activating ...";
+                actBtn.IsEnabled = false; statusTb.Foreground = bDim; statusTb.Text = "Activating ...";
                 string key = keyBox.Text;
                 // Activation runs off the UI thread. The continuation is scheduled on the UI
                 // synchronization context because it updates controls. If Activate throws, reading
@@ -251,7 +251,7 @@ namespace TorleRel
                 System.Threading.Tasks.Task.Run(() => LicenseGate.Activate(key)).ContinueWith(t =>
                 {
                     var r = t.Result; bool ok = r.Ok; string msg = r.Message;
-                    statusTb.Foreground = ok ? B("#34D07F") : B("#FF6B72");
+                    statusTb.Foreground = ok ? bGreen : B("#FF6B72");
                     statusTb.Text = msg;
                     // The button is enabled again even after success, but it is then collapsed, so
                     // a second activation cannot be started.

@@ -127,7 +127,7 @@ namespace TorleRel
             // Node mode reports on the shared storage and storage mode reports on host RAM, which
             // is the resource the targets share in each mode.
             string capNote = (byNode ? SharedStorageNote() : HostRamNote()).Trim();
-            banner.Children.Add(new TextBlock { VerticalAlignment = VerticalAlignment.Center, FontSize = 13, Foreground = B("#8A98AC"), TextWrapping = TextWrapping.Wrap,
+            banner.Children.Add(new TextBlock { VerticalAlignment = VerticalAlignment.Center, FontSize = 13, Foreground = bDim, TextWrapping = TextWrapping.Wrap,
                 Text = (byNode
                     ? "Proxmox VE cluster — " + _placeTargets.Count + " nodes. Disks land on the shared storage picked on the Target step, so any node can run any VM; pick where each one lives."
                     : "Standalone node — " + _placeTargets.Count + " storages accept VM disks. Each VM's disks land on the storage you pick; the tool flags a storage before it overfills.")
@@ -161,7 +161,7 @@ namespace TorleRel
 
                 var name = new TextBlock { Text = v.Name, Foreground = B("#E7EDF5"), FontFamily = new FontFamily("Consolas"), FontSize = 13, FontWeight = FontWeights.SemiBold, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(14, 10, 4, 10), TextTrimming = TextTrimming.CharacterEllipsis };
                 Grid.SetColumn(name, 0); g.Children.Add(name);
-                var os = new TextBlock { Text = v.Os, Foreground = B("#8A98AC"), FontSize = 12.5, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(4, 10, 4, 10), TextTrimming = TextTrimming.CharacterEllipsis };
+                var os = new TextBlock { Text = v.Os, Foreground = bDim, FontSize = 12.5, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(4, 10, 4, 10), TextTrimming = TextTrimming.CharacterEllipsis };
                 Grid.SetColumn(os, 1); g.Children.Add(os);
                 var size = new TextBlock { Text = ((int)Math.Round(VmSizeGB(v))) + " GB", Foreground = B("#C6D0DE"), FontFamily = new FontFamily("Consolas"), FontSize = 13, VerticalAlignment = VerticalAlignment.Center, HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(4, 10, 4, 10) };
                 Grid.SetColumn(size, 2); g.Children.Add(size);
@@ -319,11 +319,11 @@ namespace TorleRel
             head.Children.Add(dot);
             head.Children.Add(new TextBlock { Text = primary, Foreground = B("#E7EDF5"), FontFamily = new FontFamily("Consolas"), FontSize = 13, FontWeight = FontWeights.SemiBold, VerticalAlignment = VerticalAlignment.Center });
             if (!string.IsNullOrEmpty(sub)) head.Children.Add(new TextBlock { Text = "  " + sub, Foreground = B("#5B6980"), FontFamily = new FontFamily("Consolas"), FontSize = 10, VerticalAlignment = VerticalAlignment.Center });
-            head.Children.Add(new TextBlock { Text = count + (count == 1 ? " VM" : " VMs"), Foreground = B("#8A98AC"), FontSize = 12, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(10, 0, 0, 0) });
+            head.Children.Add(new TextBlock { Text = count + (count == 1 ? " VM" : " VMs"), Foreground = bDim, FontSize = 12, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(10, 0, 0, 0) });
             col.Children.Add(head);
             if (ramLine != null)
-                col.Children.Add(new TextBlock { Text = ramLine, Foreground = ramOver ? B("#FF5A5A") : B("#8A98AC"), FontFamily = new FontFamily("Consolas"), FontSize = 11.5, FontWeight = ramOver ? FontWeights.SemiBold : FontWeights.Normal, Margin = new Thickness(0, 7, 0, 0) });
-            var track = new Border { Height = 7, CornerRadius = new CornerRadius(4), Background = B("#0B0F17"), BorderBrush = B("#2A3648"), BorderThickness = new Thickness(1), Margin = new Thickness(0, 9, 0, 8), ClipToBounds = true };
+                col.Children.Add(new TextBlock { Text = ramLine, Foreground = ramOver ? B("#FF5A5A") : bDim, FontFamily = new FontFamily("Consolas"), FontSize = 11.5, FontWeight = ramOver ? FontWeights.SemiBold : FontWeights.Normal, Margin = new Thickness(0, 7, 0, 0) });
+            var track = new Border { Height = 7, CornerRadius = new CornerRadius(4), Background = B("#0B0F17"), BorderBrush = bLine, BorderThickness = new Thickness(1), Margin = new Thickness(0, 9, 0, 8), ClipToBounds = true };
             var barGrid = new Grid();
             // The value is clamped to 0–100 because both star columns must stay non-negative, and
             // together they always sum to 100.
@@ -334,7 +334,7 @@ namespace TorleRel
             Grid.SetColumn(fillBar, 0); barGrid.Children.Add(fillBar);
             track.Child = barGrid; col.Children.Add(track);
             var footer = new DockPanel { LastChildFill = false };
-            var left = new TextBlock { Text = ((int)Math.Round(gb)) + " GB", Foreground = over ? B("#FF5A5A") : B("#8A98AC"), FontFamily = new FontFamily("Consolas"), FontSize = 11.5, FontWeight = over ? FontWeights.SemiBold : FontWeights.Normal };
+            var left = new TextBlock { Text = ((int)Math.Round(gb)) + " GB", Foreground = over ? B("#FF5A5A") : bDim, FontFamily = new FontFamily("Consolas"), FontSize = 11.5, FontWeight = over ? FontWeights.SemiBold : FontWeights.Normal };
             DockPanel.SetDock(left, Dock.Left); footer.Children.Add(left);
             var right = new TextBlock { Text = meta, Foreground = B("#5B6980"), FontFamily = new FontFamily("Consolas"), FontSize = 11.5, Margin = new Thickness(8, 0, 0, 0), TextTrimming = TextTrimming.CharacterEllipsis };
             DockPanel.SetDock(right, Dock.Right); footer.Children.Add(right);

@@ -18,7 +18,7 @@ namespace TorleRel
                 EnsureHost();
                 var server = pveHost.Text.Trim();
                 if (string.IsNullOrWhiteSpace(server)) { pveState.Text = "enter the Proxmox VE host first"; return; }
-                pveState.Foreground = B("#8A98AC"); pveState.Text = "connecting to " + server + " ...";
+                pveState.Foreground = bDim; pveState.Text = "connecting to " + server + " ...";
                 // A port field that is blank or not a whole number falls back to 8006 without any
                 // message to the user.
                 int port; if (!int.TryParse(pvePort.Text.Trim(), out port)) port = 8006;
@@ -113,7 +113,7 @@ namespace TorleRel
                 _pveConnected = true;
                 RefreshStepperShape();
 
-                pveState.Foreground = B("#34D07F");
+                pveState.Foreground = bGreen;
                 string where = !_isCluster ? "standalone node" : "cluster '" + clusterName + "'  ·  " + _clusterNodes.Count + " node(s)";
                 pveState.Text = "✔ Proxmox VE " + ver + "  ·  " + where + "  ·  " + eligible.Count + " storage(s)  ·  " + bridges.Count + " bridge(s)";
                 // Having no eligible storage replaces the success text. The connection still

@@ -603,7 +603,7 @@ namespace TorleRel {
         {
             btnConnect.IsEnabled = false;
             EnsureHost();
-            connState.Foreground = B("#8A98AC");
+            connState.Foreground = bDim;
             connState.Text = "connecting to " + srcHost.Text.Trim() + " ...";
             // Authenticate step: show the status dot while connecting.
             authGlyph.Visibility = Visibility.Collapsed;
@@ -627,7 +627,7 @@ namespace TorleRel {
                 }
                 PopulateAssess(list, srcHost.Text.Trim());
                 _connected = true;
-                connState.Foreground = B("#34D07F");
+                connState.Foreground = bGreen;
                 connState.Text = "✔ Connected  ·  " + list.Count + " VMs discovered  ·  click Review Assessment";
                 btnConnect.Content = "Review Assessment ▸";
                 if (advanceOnSuccess) Go(2);   // only the explicit Assessment-step action advances
