@@ -148,22 +148,22 @@ namespace TorleRel
 
             // test switch: BRAVEVAN_TEST_HOST[/USER/PASS] pre-fills + auto-connects;
             // BRAVEVAN_TEST_SCREEN=N jumps to a screen after load (for visual checks)
-            string th = System.Environment.GetEnvironmentVariable("BRAVEVAN_TEST_HOST");
-            if (!string.IsNullOrEmpty(th))
+            string testHost = System.Environment.GetEnvironmentVariable("BRAVEVAN_TEST_HOST");
+            if (!string.IsNullOrEmpty(testHost))
             {
-                srcHost.Text = th;
+                srcHost.Text = testHost;
                 srcUser.Text = System.Environment.GetEnvironmentVariable("BRAVEVAN_TEST_USER") ?? "root";
                 srcPass.Password = System.Environment.GetEnvironmentVariable("BRAVEVAN_TEST_PASS") ?? "";
                 // Connecting waits for Loaded so the window and its controls exist before the
                 // connect writes status text into them.
                 Loaded += (s, e) => BeginEngineConnect(false);
             }
-            string ts = System.Environment.GetEnvironmentVariable("BRAVEVAN_TEST_SCREEN");
-            int ti;
+            string testScreen = System.Environment.GetEnvironmentVariable("BRAVEVAN_TEST_SCREEN");
+            int testStep;
             // Only screens 1 to 4 are accepted; any other value, or text that does not parse, is
             // ignored and the wizard stays on step 1.
-            if (!string.IsNullOrEmpty(ts) && int.TryParse(ts, out ti) && ti >= 1 && ti <= 4)
-                Loaded += (s, e) => Go(ti);
+            if (!string.IsNullOrEmpty(testScreen) && int.TryParse(testScreen, out testStep) && testStep >= 1 && testStep <= 4)
+                Loaded += (s, e) => Go(testStep);
         }
 
         // ---------------------------------------------------------------- helpers
